@@ -1,0 +1,15 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace GALREVAN.APIGateway.Admin.BackgroundWoker
+{
+    public interface IBackgroundTaskQueue
+    {
+        void QueueBackgroundWorkItem(
+            Func<CancellationToken, Task> workItem);
+
+        Task<Func<CancellationToken, Task>> DequeueAsync(
+            CancellationToken cancellationToken);
+    }
+}
