@@ -7,7 +7,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
     /// <summary>
     /// ApplicationModel defines the model of an application.
     /// </summary>
-    public class ApplicationModel : AmApplication
+    public class AGApplicationModel : AmApplication
     {
         [JsonIgnore]
         public String ApiAdvancedConfig { get; set; }

@@ -68,6 +68,10 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             _context.Entry(current).State = EntityState.Detached;
 
             var model = AutoMapperUtils.AutoMap<CategoryUpdateModel, AmCategory>(request);
+            model.Id = id;
+            model.IdPath = current.IdPath;
+            model.Path = current.Path;
+            model.Level = current.Level;
             model.InitUpdate();
             if (request.ParentId != current.ParentId)
             {
@@ -78,7 +82,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             }
             else if (request.Name != current.Name)
             {
-                model.Path = model.Path.Substring(model.Path.Length - model.Name.Length) + request.Name;
+                model.Path = current.Path.Substring(0, current.Path.Length - current.Name.Length) + request.Name;
             }
 
             _context.AmCategory.Update(model);

@@ -1,4 +1,7 @@
 using Newtonsoft.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Distributed;
+using GALREVAN.APIGateway.Admin.Infrastructure;
 using GALREVAN.APIGateway.Admin.Infrastructure.Context.AM;
 using System;
 using System.Collections.Generic;
@@ -7,11 +10,14 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace GALREVAN.APIGateway.Admin.BussinessLogic
 {
     public static class Helper
     {
+        public const string RegisterCollectionKey = "SUBSCRIBER_REGISTER_COLLECTION";
+
         public static T CloneJson<T>(T source)
         {
             if (source == null)
@@ -72,6 +78,30 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             model.Token = _base64;
 
             return model;
+        }
+
+        /// <summary>
+        /// Writes what every subscriber may call (its APIs and the APIs of its applications) to the cache as one collection.
+        /// </summary>
+        public static async Task<List<RegisterApiCustom>> SyncApiSubscriberCustom(APIMngDbContext context, IDistributedCache distributedCache)
+        {
+            var apiCodes = await context.AmSubscriberMapApi
+                .Join(context.AmApi, map => map.ApiId, api => api.Id, (map, api) => new { map.SubscriberId, api.SEQCODE })
+                .ToListAsync();
+            apiCodes.AddRange(await context.AmSubscriberMapApplication
+                .Join(context.AmApi, map => map.ApplicationId, api => api.ApplicationId, (map, api) => new { map.SubscriberId, api.SEQCODE })
+                .ToListAsync());
+
+            var result = (await context.AmSubscriber.AsNoTracking().ToListAsync()).Select(subscriber => new RegisterApiCustom
+            {
+                appname = subscriber.Name,
+                domains = subscriber.AllowedHost,
+                allowAll = subscriber.AllowAll,
+                seq_codes = apiCodes.Where(x => x.SubscriberId == subscriber.Id).Select(x => x.SEQCODE).Distinct().ToList()
+            }).ToList();
+            await distributedCache.SetStringAsync(RegisterCollectionKey, JsonConvert.SerializeObject(result));
+
+            return result;
         }
     }
 }

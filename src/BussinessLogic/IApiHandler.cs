@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using GALREVAN.Framework.Common.Responses;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
-using System.Data.SqlClient;
 using System.Security.Claims;
 using Microsoft.Extensions.Configuration;
 

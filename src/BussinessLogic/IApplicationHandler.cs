@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Security.Claims;
-using System.Data.SqlClient;
 using System.Threading.Tasks;
 using GALREVAN.Framework.Common.Responses;
 using Microsoft.EntityFrameworkCore;

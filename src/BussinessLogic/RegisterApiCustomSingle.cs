@@ -1,6 +1,5 @@
 using GALREVAN.APIGateway.Admin.Infrastructure.Context.AM;
 using GALREVAN.APIGateway.Exceptions;
-using GALREVAN.Framework.Common.Caching;
 using GALREVAN.Framework.Common.Responses;
 
 namespace GALREVAN.APIGateway.Admin.BussinessLogic

@@ -1,5 +1,4 @@
 using GALREVAN.APIGateway.Admin.Infrastructure.Context.AM;
-using GALREVAN.Framework.Common.Caching;
 using System.ComponentModel.DataAnnotations;
 
 namespace GALREVAN.APIGateway.Admin.BussinessLogic

@@ -226,7 +226,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                     .Where(x => x.Map.CategoryId == request.CategoryId)
                     .Select(x => x.App);
             }
-            foreach (var app in listApp)
+            foreach (var app in listApp.ToList())
             {
                 var exist = _context.AmSubscriberMapApplication.AsQueryable().Where(x => x.ApplicationId == app.Id && x.SubscriberId == id).FirstOrDefault();
                 if (exist == null)
@@ -237,6 +237,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                         var tokenModel = request.TokenModel.AutoMap<TokenCreateModel, AmToken>();
                         request.TokenId = Guid.NewGuid();
                         tokenModel.Id = request.TokenId.Value;
+                        tokenModel.IssuedDate = DateTime.Now;
                         tokenModel = Helper.CreateToken(tokenModel);
                         tokenModel.InitCreate();
                         _context.AmToken.Add(tokenModel);
@@ -265,6 +266,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                     var tokenModel = request.TokenModel.AutoMap<TokenCreateModel, AmToken>();
                     request.TokenId = Guid.NewGuid();
                     tokenModel.Id = request.TokenId.Value;
+                    tokenModel.IssuedDate = DateTime.Now;
                     tokenModel = Helper.CreateToken(tokenModel);
                     tokenModel.InitCreate();
                     _context.AmToken.Add(tokenModel);
@@ -312,6 +314,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                     var tokenModel = request.TokenModel.AutoMap<TokenCreateModel, AmToken>();
                     request.TokenId = Guid.NewGuid();
                     tokenModel.Id = request.TokenId.Value;
+                    tokenModel.IssuedDate = DateTime.Now;
                     tokenModel = Helper.CreateToken(tokenModel);
                     tokenModel.InitCreate();
                     _context.AmToken.Add(tokenModel);
@@ -394,6 +397,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                     Duration = 432000,
                 };
                 newItem.Id = tokenId;
+                newItem.IssuedDate = DateTime.Now;
                 newItem = Helper.CreateToken(newItem);
                 newItem.InitCreate();
                 _context.AmToken.Add(newItem);

@@ -1,7 +1,6 @@
 using GALREVAN.APIGateway.Admin.Infrastructure.Context.AM;
 using GALREVAN.APIGateway.Exceptions;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Caching;
 using GALREVAN.Framework.Common.Responses;
 using System.ComponentModel.DataAnnotations;
 

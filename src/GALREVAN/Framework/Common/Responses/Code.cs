@@ -1,0 +1,9 @@
+namespace GALREVAN.Framework.Common.Responses
+{
+    public enum Code
+    {
+        NotExisted,
+        NotFound,
+        ServiceUnknowError
+    }
+}
