@@ -38,6 +38,12 @@ namespace GALREVAN.APIGateway.Admin.Tests
             Assert.Equal(($"root/{finance.Id}/{clinics.Id}", "root/Finance/Clinics", 2, finance.Id), (moved.IdPath, moved.Path, moved.Level, moved.ParentId.Value));
             var child = await host.Get<ICategoryHandler>().FindAsync(dental.Id);
             Assert.Equal(($"root/{finance.Id}/{clinics.Id}/{dental.Id}", "root/Finance/Clinics/Dental"), (child.IdPath, child.Path));
+
+            await host.Get<ICategoryHandler>().UpdateAsync(clinics.Id, new CategoryUpdateModel { Name = "Clinics" });
+            moved = await host.Get<ICategoryHandler>().FindAsync(clinics.Id);
+            Assert.Equal(($"root/{clinics.Id}", "root/Clinics", 1, null), (moved.IdPath, moved.Path, moved.Level, moved.ParentId));
+            child = await host.Get<ICategoryHandler>().FindAsync(dental.Id);
+            Assert.Equal(($"root/{clinics.Id}/{dental.Id}", "root/Clinics/Dental"), (child.IdPath, child.Path));
             Assert.Equal(4, await host.Get<APIMngDbContext>().AmCategory.CountAsync());
         }
 

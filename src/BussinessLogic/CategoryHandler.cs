@@ -75,10 +75,10 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             model.InitUpdate();
             if (request.ParentId != current.ParentId)
             {
-                var parent = await _context.AmCategory.FindAsync(request.ParentId.Value);
-                model.IdPath = string.Format("{0}/{1}", parent.IdPath, model.Id);
-                model.Path = string.Format("{0}/{1}", parent.Path, model.Name);
-                model.Level = parent.Level + 1;
+                var parent = await _context.AmCategory.FindAsync(request.ParentId);
+                model.IdPath = string.Format("{0}/{1}", parent?.IdPath ?? "root", model.Id);
+                model.Path = string.Format("{0}/{1}", parent?.Path ?? "root", model.Name);
+                model.Level = (parent?.Level ?? 0) + 1;
             }
             else if (request.Name != current.Name)
             {

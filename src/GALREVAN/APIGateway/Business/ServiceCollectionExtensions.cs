@@ -1,3 +1,4 @@
+using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,6 +26,7 @@ namespace GALREVAN.APIGateway.Business
         }
         public static IServiceCollection RegisterAPIGatewayServiceUsePostgreSqlComponents(this IServiceCollection services, IConfiguration configuration)
         {
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
             services.AddTransient<IDBConnectionOpener, Ocelot.Provider.Postgre.PostgresConnectionOpener>();
             services.AddTransient<IApplicationHandler, PostgreSqlApplicationHandler>();
             var ocelotConfigDbConfiguration = configuration.GetSection("APIMngDBSettings").Get<OcelotConfigDbConfiguration>();
