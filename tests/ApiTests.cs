@@ -99,6 +99,8 @@ namespace GALREVAN.APIGateway.Admin.Tests
             Assert.Equal((4, 1), (extend.TotalRecords, extend.TotalPages));
             var posts = extend.Content.Single(x => x.Path == "/posts");
             Assert.Equal(("Blog", "/blog", "Posts"), (posts.ApplicationName, posts.BasePath, posts.Name));
+            Assert.Equal("Blog", Assert.Single((await handler.GetPageExtendAsync(new ApiQueryModel { Path = "/posts" })).Content).ApplicationName);
+            Assert.Equal((2, 2, 2), ((await handler.GetListAsync(new ApiQueryModel { PageSize = 2 })).Count, (await handler.GetPageAsync(new ApiQueryModel { PageSize = 2 })).Content.Count, (await handler.GetPageExtendAsync(new ApiQueryModel { PageSize = 2 })).Content.Count));
         }
     }
 }

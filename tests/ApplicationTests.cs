@@ -57,6 +57,8 @@ namespace GALREVAN.APIGateway.Admin.Tests
 
             var search = await handler.GetPageAsync(new ApplicationQueryModel { FullTextSearch = "BET" });
             Assert.Equal("Beta", Assert.Single(search.Content).Name);
+            Assert.Single(await handler.GetListAsync(new ApplicationQueryModel { PageSize = 1 }));
+            Assert.Single((await handler.GetPageAsync(new ApplicationQueryModel { PageSize = 1 })).Content);
         }
 
         [Fact]

@@ -26,12 +26,14 @@ namespace GALREVAN.APIGateway.Admin.Tests
             var finance = await CreateAsync(host, "Finance");
             var clinics = await CreateAsync(host, "Clinics", health.Id);
             var dental = await CreateAsync(host, "Dental", clinics.Id);
+            var healthy = await CreateAsync(host, "Healthy");
+            var annex = await CreateAsync(host, "Clinics2", health.Id);
             Assert.Equal(($"root/{health.Id}", "root/Health", 1), (health.IdPath, health.Path, health.Level));
             Assert.Equal(($"root/{health.Id}/{clinics.Id}/{dental.Id}", "root/Health/Clinics/Dental", 3), (dental.IdPath, dental.Path, dental.Level));
 
-            await host.Get<ICategoryHandler>().UpdateAsync(health.Id, new CategoryUpdateModel { Name = "Care" });
-            Assert.Equal("root/Care", (await host.Get<ICategoryHandler>().FindAsync(health.Id)).Path);
-            Assert.Equal("root/Care/Clinics/Dental", (await host.Get<ICategoryHandler>().FindAsync(dental.Id)).Path);
+            await host.Get<ICategoryHandler>().UpdateAsync(health.Id, new CategoryUpdateModel { Name = "Health Care" });
+            Assert.Equal("root/Health Care", (await host.Get<ICategoryHandler>().FindAsync(health.Id)).Path);
+            Assert.Equal("root/Health Care/Clinics/Dental", (await host.Get<ICategoryHandler>().FindAsync(dental.Id)).Path);
 
             await host.Get<ICategoryHandler>().UpdateAsync(clinics.Id, new CategoryUpdateModel { Name = "Clinics", ParentId = finance.Id });
             var moved = await host.Get<ICategoryHandler>().FindAsync(clinics.Id);
@@ -43,8 +45,9 @@ namespace GALREVAN.APIGateway.Admin.Tests
             moved = await host.Get<ICategoryHandler>().FindAsync(clinics.Id);
             Assert.Equal(($"root/{clinics.Id}", "root/Clinics", 1, null), (moved.IdPath, moved.Path, moved.Level, moved.ParentId));
             child = await host.Get<ICategoryHandler>().FindAsync(dental.Id);
-            Assert.Equal(($"root/{clinics.Id}/{dental.Id}", "root/Clinics/Dental"), (child.IdPath, child.Path));
-            Assert.Equal(4, await host.Get<APIMngDbContext>().AmCategory.CountAsync());
+            Assert.Equal(($"root/{clinics.Id}/{dental.Id}", "root/Clinics/Dental", 2), (child.IdPath, child.Path, child.Level));
+            Assert.Equal(("root/Healthy", "root/Health Care/Clinics2"), ((await host.Get<ICategoryHandler>().FindAsync(healthy.Id)).Path, (await host.Get<ICategoryHandler>().FindAsync(annex.Id)).Path));
+            Assert.Equal(6, await host.Get<APIMngDbContext>().AmCategory.CountAsync());
         }
 
         [Fact]
@@ -83,6 +86,8 @@ namespace GALREVAN.APIGateway.Admin.Tests
             var page = await handler.GetPageAsync(new CategoryQueryModel { Sort = "+Level,+Name", PageSize = 3, CurrentPage = 1 });
             Assert.Equal((4, 2, "Finance", "Clinics"), (page.TotalRecords, page.TotalPages, page.Content[0].Name, page.Content[2].Name));
             Assert.Equal("Dental", Assert.Single(await handler.GetListAsync(new CategoryQueryModel { FullTextSearch = "dent" })).Name);
+            Assert.Single(await handler.GetListAsync(new CategoryQueryModel { PageSize = 1 }));
+            Assert.Single((await handler.GetPageAsync(new CategoryQueryModel { PageSize = 1 })).Content);
 
             var tree = await handler.GetTreeAsync(new CategoryQueryModel());
             var root = tree.Single(x => x.Name == "Health");

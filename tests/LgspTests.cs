@@ -9,6 +9,7 @@ using Xunit;
 using GALREVAN.APIGateway.Admin.BussinessLogic;
 using GALREVAN.APIGateway.Admin.Infrastructure;
 using GALREVAN.APIGateway.Admin.Infrastructure.Context.AM;
+using GALREVAN.APIGateway.Exceptions;
 using Stubs.Lgsp;
 
 namespace GALREVAN.APIGateway.Admin.Tests
@@ -68,6 +69,7 @@ namespace GALREVAN.APIGateway.Admin.Tests
             var posts = await CreateApiAsync(host, blog.Id, "/posts");
             await CreateApiAsync(host, blog.Id, "/drafts");
 
+            await Assert.ThrowsAsync<CoreExceptionModel>(() => host.Get<ILGSPHandler>().DangKyCungCapDichVuTheoUngDung(new DangKyCungCapDichVuRequest { ApplicationId = Guid.NewGuid() }));
             var byApplication = await host.Get<ILGSPHandler>().DangKyCungCapDichVuTheoUngDung(new DangKyCungCapDichVuRequest { ApplicationId = shop.Id, Name = "Shop services" });
             Assert.Equal(ApplicationState.REGISTERED, byApplication.State);
             var context = host.Get<APIMngDbContext>();

@@ -23,8 +23,7 @@ namespace GALREVAN.APIGateway.Admin.Tests
             using var host = new TestHost();
             var strict = await host.Get<IPolicyHandler>().CreateAsync(new PolicyCreateModel { Name = "Strict", RatelimitEnabled = true, RatelimitLimit = 5 });
             await host.Get<IPolicyHandler>().CreateAsync(new PolicyCreateModel { Name = "Open", Description = "no limits" });
-            strict.Description = "five a period";
-            await host.Get<IPolicyHandler>().UpdateAsync(strict.Id, strict);
+            await host.Get<IPolicyHandler>().UpdateAsync(strict.Id, new PolicyModel { Name = "Strict", Description = "five a period", RatelimitEnabled = true, RatelimitLimit = 5 });
             var handler = host.Get<IPolicyHandler>();
 
             var found = await handler.FindAsync(strict.Id);
@@ -32,6 +31,7 @@ namespace GALREVAN.APIGateway.Admin.Tests
             Assert.Equal("Open", Assert.Single(await handler.GetListAsync(new PolicyQueryModel { FullTextSearch = "LIMITS" })).Name);
             var page = await handler.GetPageAsync(new PolicyQueryModel { Sort = "-Name", PageSize = 1 });
             Assert.Equal((2, 2, "Strict"), (page.TotalRecords, page.TotalPages, page.Content[0].Name));
+            Assert.Single((await handler.GetPageAsync(new PolicyQueryModel { PageSize = 1 })).Content);
 
             await handler.DeleteAsync(strict.Id);
             Assert.Single(await handler.DeleteRangeAsync((await handler.GetListAsync(new PolicyQueryModel())).Select(x => x.Id).ToList()));
@@ -47,19 +47,31 @@ namespace GALREVAN.APIGateway.Admin.Tests
             var expiry = long.Parse(System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(token.Token)).Split('-')[1]);
             Assert.InRange(expiry - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 50, 61);
 
+            var cache = host.Get<IDistributedCache>();
+            Task<string> Cached(TokenModel x) => cache.GetStringAsync("TK_" + x.SecretKey + "_" + x.Token);
+
             var generated = await host.Get<ITokenHandler>().GenerateTokenAsync(token.Id);
             Assert.NotEqual(token.SecretKey, generated.SecretKey);
-            Assert.NotNull(await host.Get<IDistributedCache>().GetStringAsync("TK_" + generated.SecretKey + "_" + generated.Token));
+            Assert.Null(await Cached(token));
+            Assert.NotNull(await Cached(generated));
 
             generated.Description = "renamed";
+            generated.Id = Guid.Empty;
             await host.Get<ITokenHandler>().UpdateAsync(token.Id, generated);
             var handler = host.Get<ITokenHandler>();
             var found = await handler.FindAsync(token.Id);
             Assert.Equal(("renamed", generated.Token), (found.Description, found.Token));
+            Assert.Contains("renamed", await Cached(found));
             Assert.Single(await handler.GetListAsync(new TokenQueryModel { FullTextSearch = "partner" }));
             Assert.Equal(1, (await handler.GetPageAsync(new TokenQueryModel { Sort = "+Name", PageSize = 5 })).TotalRecords);
 
+            var other = await handler.CreateAsync(new TokenCreateModel { Name = "Other" });
+            Assert.Single(await handler.GetListAsync(new TokenQueryModel { PageSize = 1 }));
+            Assert.Single((await handler.GetPageAsync(new TokenQueryModel { PageSize = 1 })).Content);
+            await handler.DeleteRangeAsync(new List<Guid> { other.Id });
             await handler.DeleteAsync(token.Id);
+            Assert.Null(await Cached(other));
+            Assert.Null(await Cached(found));
             await Assert.ThrowsAsync<CoreExceptionModel>(() => handler.FindAsync(token.Id));
             await Assert.ThrowsAsync<CoreExceptionModel>(() => handler.DeleteRangeAsync(new List<Guid> { token.Id }));
         }

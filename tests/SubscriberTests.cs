@@ -49,6 +49,7 @@ namespace GALREVAN.APIGateway.Admin.Tests
             Assert.Empty(await handler.GetListAsync(new SubscriberQueryModel { ApiId = Guid.NewGuid() }));
             var page = await handler.GetPageAsync(new SubscriberQueryModel { Sort = "-Name", PageSize = 2, CurrentPage = 1, Fields = "Id,Name" });
             Assert.Equal((3, 2, "carol", "bob"), (page.TotalRecords, page.TotalPages, page.Content[0].Name, page.Content[1].Name));
+            Assert.Single((await handler.GetPageAsync(new SubscriberQueryModel { PageSize = 1 })).Content);
 
             await handler.DeleteAsync(carol.Id);
             Assert.Equal(2, (await CollectionAsync(host)).Count);
@@ -100,7 +101,7 @@ namespace GALREVAN.APIGateway.Admin.Tests
             var orders = await host.CreateApiAsync(app.Id, "Orders", "/orders");
             var unknown = $"{Guid.NewGuid()}_/shop/none_GET";
 
-            var first = await host.Get<ISubscriberHandler>().RegisterCustomAsync(new RegisterApiCustom { appname = "partner", domains = "a.org", seq_codes = new List<string> { items.SEQCODE, unknown } });
+            var first = await host.Get<ISubscriberHandler>().RegisterCustomAsync(new RegisterApiCustom { appname = "partner", domains = "a.org", seq_codes = new List<string> { items.SEQCODE, unknown, "none" } });
             Assert.Equal(new[] { items.SEQCODE }, first.seq_codes);
             var second = await host.Get<ISubscriberHandler>().RegisterCustomAsync(new RegisterApiCustom { appname = "partner", domains = "b.org", allowAll = true, seq_codes = new List<string> { items.SEQCODE, orders.SEQCODE } });
             Assert.Equal(2, second.seq_codes.Count);
@@ -117,6 +118,7 @@ namespace GALREVAN.APIGateway.Admin.Tests
         {
             using var host = new TestHost();
             var north = await host.CreateApplicationAsync("North", "/north", "north", "public");
+            await host.CreateApiAsync(north.Id, "Map", "/map");
             var northPrivate = await host.CreateApplicationAsync("NorthPrivate", "/np", "north", "private");
             var south = await host.CreateApplicationAsync("South", "/south", "south", "public");
             var category = await host.Get<ICategoryHandler>().CreateAsync(new CategoryCreateModel { Name = "Health" });
@@ -133,6 +135,7 @@ namespace GALREVAN.APIGateway.Admin.Tests
             Assert.Equal(new[] { "North", "NorthPrivate" }, (await handler.GetRegisteredApplicationAsync(byRegion.Id)).Select(x => x.Name).OrderBy(x => x));
             Assert.Equal(new[] { "North", "South" }, (await handler.GetRegisteredApplicationAsync(byType.Id)).Select(x => x.Name).OrderBy(x => x));
             Assert.Equal("South", Assert.Single(await handler.GetRegisteredApplicationAsync(byCategory.Id)).Name);
+            Assert.Single((await CollectionAsync(host)).Single(x => x.appname == "region").seq_codes);
             var tokens = await host.Get<APIMngDbContext>().AmToken.ToListAsync();
             Assert.Equal(3, tokens.Count);
             Assert.All(tokens, x => Assert.True(x.IssuedDate > DateTimeOffset.UtcNow.AddMinutes(-5)));

@@ -212,9 +212,9 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             {
                 query.CurrentPage = 1;
             }
-            if (query.Sort !=null  &&  query.PageSize!= null)
+            if (query.PageSize!= null)
             {
-                datas = datas.ApplySorting(query.Sort);
+                datas = datas.ApplySorting(query.Sort ?? "+Id");
                 datas = datas.Skip((query.CurrentPage.Value - 1) * query.PageSize.Value)
                     .Take(query.PageSize.Value);
             }
@@ -229,11 +229,24 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         public async Task<Pagination<ExtendApiModel>> GetPageExtendAsync(ApiQueryModel query)
         {
             var datas = _context.AmApi.Where(await BuildQueryAsync(query));
+            Expression<Func<AmApi, AmApplication, ExtendApiModel>> extendApi = (api, app) =>
+                new ExtendApiModel()
+                {
+                    ApplicationName = app.Name,
+                    SEQCODE = api.SEQCODE,
+                    BasePath = app.BasePath,
+                    Description = api.Description,
+                    HTTPMethod = api.HTTPMethod,
+                    Id = api.Id,
+                    Name = api.Name,
+                    Path = api.Path,
+                    TRANGTHAIDANGKY = api.TRANGTHAIDANGKY
+                };
             if (query.CurrentPage == null)
             {
                 query.CurrentPage = 1;
             }
-            if (query.Sort != null && query.PageSize != null)
+            if (query.PageSize != null)
             {
                 datas = datas.ApplySorting(query.Sort ?? "+Id");
                 int SumOfRecords = await datas.CountAsync();
@@ -244,19 +257,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                 {
                     datas = datas.SelectMembers(query.Fields);
                 }
-                var result = datas.Join(_context.AmApplication.AsQueryable(), api => api.ApplicationId, app => app.Id, (api, app) =>
-                 new ExtendApiModel()
-                 {
-                     ApplicationName = app.Name,
-                     SEQCODE = api.SEQCODE,
-                     BasePath = app.BasePath,
-                     Description = api.Description,
-                     HTTPMethod = api.HTTPMethod,
-                     Id = api.Id,
-                     Name = api.Name,
-                     Path = api.Path,
-                     TRANGTHAIDANGKY = api.TRANGTHAIDANGKY
-                 }).ToList();
+                var result = datas.Join(_context.AmApplication.AsQueryable(), api => api.ApplicationId, app => app.Id, extendApi).ToList();
              
                 return new Pagination<ExtendApiModel>
                 {
@@ -271,11 +272,11 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             if (query.PageSize == null)
             {
                 var totals = await datas.CountAsync();
-                var reader = await datas.ToListAsync();
+                var reader = await datas.Join(_context.AmApplication.AsQueryable(), api => api.ApplicationId, app => app.Id, extendApi).ToListAsync();
                 return new Pagination<ExtendApiModel>
                 {
                     CurrentPage = 1,
-                    Content = reader.AutoMap<AmApi, ExtendApiModel>(),
+                    Content = reader,
                     NumberOfRecords = totals,
                     PageSize = totals,
                     TotalPages = 1,
@@ -292,7 +293,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             {
                 query.CurrentPage = 1;
             }
-            if (query.Sort != null && query.PageSize != null)
+            if (query.PageSize != null)
             {
                 datas = datas.ApplySorting(query.Sort ?? "+Id");
                 int SumOfRecords = await datas.CountAsync();

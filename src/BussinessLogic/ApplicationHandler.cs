@@ -136,6 +136,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         {
             var datas = _context.AmApplication.Where(BuildQuery(query));
             query.CurrentPage ??= 1;
+            query.Sort ??= "+Id";
             if (query.Sort != null && query.PageSize != null)
             {
                 datas = datas.ApplySorting(query.Sort)
@@ -154,6 +155,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         {
             var datas = _context.AmApplication.Where(BuildQuery(query));
             query.CurrentPage ??= 1;
+            query.Sort ??= "+Id";
             if (query.Sort != null && query.PageSize != null)
             {
                 datas = datas.ApplySorting(query.Sort);

@@ -95,13 +95,15 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                 string newIdPathParam = model.IdPath;
                 string newPathParam = model.Path;
                 var tableName = _context.Model.FindEntityType(typeof(AmCategory)).GetTableName();
-                var sqlCommand = $@"UPDATE ""{tableName}"" SET ""IdPath"" = REPLACE(""IdPath"", @currentIdPathParam, @newIdPathParam) , ""Path"" = REPLACE(""Path"", @currentPathParam, @newPathParam) ";
+                var sqlCommand = $@"UPDATE ""{tableName}"" SET ""IdPath"" = REPLACE(""IdPath"", @currentIdPathParam, @newIdPathParam) , ""Path"" = REPLACE(""Path"", @currentPathParam, @newPathParam), ""Level"" = ""Level"" + @levelParam WHERE ""IdPath"" LIKE @idPathParam";
                 var param = new Dictionary<string, object>()
                     {
                         { "currentIdPathParam", currentIdPathParam},
                         { "newIdPathParam", newIdPathParam },
                         { "currentPathParam", currentPathParam},
                         { "newPathParam", newPathParam },
+                        { "levelParam", model.Level - current.Level },
+                        { "idPathParam", currentIdPathParam + "/%" },
                     };
                 _applicationHandler.ExecuteSqlCustom(sqlCommand, _context, param);
             }
@@ -110,11 +112,12 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                 var currentPathParam = current.Path;
                 var newPathParam = model.Path;
                 var tableName = _context.Model.FindEntityType(typeof(AmCategory)).GetTableName();
-                var sqlCommand = $@"UPDATE ""{tableName}"" SET ""Path"" = REPLACE(""Path"", @currentPathParam, @newPathParam)";
+                var sqlCommand = $@"UPDATE ""{tableName}"" SET ""Path"" = REPLACE(""Path"", @currentPathParam, @newPathParam) WHERE ""IdPath"" LIKE @idPathParam";
                 var param = new Dictionary<string, object>()
                     {
                         { "currentPathParam", currentPathParam },
                         { "newPathParam", newPathParam },
+                        { "idPathParam", current.IdPath + "/%" },
                     };
                 _applicationHandler.ExecuteSqlCustom(sqlCommand, _context, param);
             }
@@ -175,6 +178,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         {
             IQueryable<AmCategory> data = _context.AmCategory.Where(await BuildQueryAsync(query));
             query.CurrentPage = query.CurrentPage ?? 1;
+            query.Sort = query.Sort ?? "+Id";
 
             if (query.Sort != null && query.PageSize != null)
             {
@@ -196,6 +200,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             IQueryable<AmCategory> datas = _context.AmCategory.Where(await BuildQueryAsync(query));
 
             query.CurrentPage = query.CurrentPage ?? 1;
+            query.Sort = query.Sort ?? "+Id";
 
             if (query.Sort != null && query.PageSize != null)
             {

@@ -9,6 +9,8 @@ using LinqKit;
 using RestSharp;
 
 using GALREVAN.APIGateway.Admin.Infrastructure;
+using GALREVAN.APIGateway.Exceptions;
+using GALREVAN.Framework.Common.Responses;
 
 namespace GALREVAN.APIGateway.Admin.BussinessLogic
 {
@@ -171,6 +173,8 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         {
             var appId = model.ApplicationId.Value;
             var getAppById = await _context.AmApplication.FindAsync(appId);
+            if (getAppById == null)
+                throw new CoreExceptionModel($"{appId} not found", Code.NotExisted);
             var dangKyDichVuModel = new PostDangKyCungCapDichVu()
             {
                 application_name = _appName,

@@ -49,6 +49,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             }
             _context.Entry(current).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
             var entity = request.AutoMap<PolicyModel, AmPolicy>();
+            entity.Id = id;
             entity.InitUpdate();
             _context.AmPolicy.Update(entity);
             await _context.SaveChangesAsync();
@@ -83,6 +84,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         {
             IQueryable<AmPolicy> queryable = _context.AmPolicy.Where(await BuildQueryAsync(query));
             query.CurrentPage ??= 1;
+            query.Sort ??= "+Id";
 
             if (query.Sort != null)
             {
@@ -107,6 +109,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             Expression<Func<AmPolicy, bool>> filter = await BuildQueryAsync(query);
             var datas = queryable.Where(filter);
             query.CurrentPage ??= 1;
+            query.Sort ??= "+Id";
 
             if (query.Sort != null)
             {

@@ -64,6 +64,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             }
             _context.Entry(response).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
             var model = request.AutoMap<SubscriberModel, AmSubscriber>();
+            model.Id = id;
             model.InitUpdate();
             _context.AmSubscriber.Update(model);
             await _context.SaveChangesAsync();
@@ -103,6 +104,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         {
             var datas = _context.AmSubscriber.Where(await BuildQueryAsync(query));
             query.CurrentPage ??= 1;
+            query.Sort ??= "+Id";
             if (query.Sort != null)
             {
                 if (query.PageSize != null)
@@ -122,6 +124,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         {
             var datas = _context.AmSubscriber.Where(await BuildQueryAsync(query));
             query.CurrentPage ??= 1;
+            query.Sort ??= "+Id";
             if (query.Sort != null)
             {
                 if (query.PageSize != null)
@@ -252,6 +255,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                 }
             }
             await _context.SaveChangesAsync();
+            await SyncRegisterCollection();
             return true;
         }
 
@@ -413,9 +417,9 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                 {
                     ret.seq_codes.Add(seq_code);
                 }
-                var apiId = new Guid(seq_code.Split("_")[0]);
                 if (CheckExistApi != null)
                 {
+                    var apiId = new Guid(seq_code.Split("_")[0]);
                     listAddApiId.Add(apiId);
                     listAddSub.Add(new AmSubscriberMapApi
                     {

@@ -31,6 +31,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                 throw new CoreExceptionModel($"{id} not found");
 
             _context.Entry(current).State = EntityState.Detached;
+            await _distributedCache.RemoveAsync("TK_" + current.SecretKey + "_" + current.Token);
             current = Helper.CreateToken(current);
             await _distributedCache.SetStringAsync("TK_" + current.SecretKey + "_" + current.Token, JsonConvert.SerializeObject(current));
 
@@ -71,7 +72,10 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             _context.Entry(current).State = EntityState.Detached;
 
             var model = AutoMapperUtils.AutoMap<TokenModel, AmToken>(request);
+            model.Id = id;
             model.InitUpdate();
+            await _distributedCache.RemoveAsync("TK_" + current.SecretKey + "_" + current.Token);
+            await _distributedCache.SetStringAsync("TK_" + model.SecretKey + "_" + model.Token, JsonConvert.SerializeObject(model));
 
             _context.AmToken.Update(model);
             await _context.SaveChangesAsync();
@@ -87,6 +91,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
 
             _context.AmToken.Remove(current);
             await _context.SaveChangesAsync();
+            await _distributedCache.RemoveAsync("TK_" + current.SecretKey + "_" + current.Token);
 
             return AutoMapperUtils.AutoMap<AmToken, TokenModel>(current);
         }
@@ -98,6 +103,8 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
 
             _context.AmToken.RemoveRange(listCurrent);
             await _context.SaveChangesAsync();
+            foreach (var item in listCurrent)
+                await _distributedCache.RemoveAsync("TK_" + item.SecretKey + "_" + item.Token);
 
             return AutoMapperUtils.AutoMap<AmToken, TokenModel>(listCurrent);
         }
@@ -109,6 +116,8 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             IQueryable<AmToken> currentData;
             if (!query.CurrentPage.HasValue)
                 query.CurrentPage = 1;
+            if (query.Sort == null)
+                query.Sort = "+Id";
 
             if (query.Sort != null)
             {
@@ -135,6 +144,8 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
 
             if (!query.CurrentPage.HasValue)
                 query.CurrentPage = 1;
+            if (query.Sort == null)
+                query.Sort = "+Id";
 
             if (query.Sort != null)
             {
