@@ -371,8 +371,8 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             }
             if (!string.IsNullOrEmpty(query.Path))
             {
-                var method = query.Path.ToUpper();
-                predicate.And(x => x.Path.ToUpper() == method );
+                var path = query.Path.ToUpper();
+                predicate.And(x => x.Path.ToUpper() == path );
             }
             if (query.SubscriberId!=null)
             {

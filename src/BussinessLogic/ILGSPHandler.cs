@@ -9,7 +9,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
         Task<List<GetNhomDuLieuResponse>> GetNhomDuLieuByLinhVuc(int linhVucId);
         Task<List<GetMauDichVuResponse>> GetMauDichVuByNhomDuLieu(int nhomdulieu_id);
         Task<DangKyCungCapDichVuResponse> DangKyCungCapDichVuTheoUngDung(DangKyCungCapDichVuRequest model);
-        Task<DangKyCungCapDichVuResponse> DangKyCungCapDichVuTheoDichVu(List<System.Guid> listAppIds);
+        Task<DangKyCungCapDichVuResponse> DangKyCungCapDichVuTheoDichVu(List<System.Guid> listApiIds);
 
         Task<List<GetTinhHuyenResponse>> GetTinh();
         Task<List<GetTinhHuyenResponse>> GetHuyen(string matinh);

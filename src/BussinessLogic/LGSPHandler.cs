@@ -253,7 +253,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             };
         }
 
-        public async Task<DangKyCungCapDichVuResponse> DangKyCungCapDichVuTheoDichVu(System.Collections.Generic.List<System.Guid> listAppIds)
+        public async Task<DangKyCungCapDichVuResponse> DangKyCungCapDichVuTheoDichVu(System.Collections.Generic.List<System.Guid> listApiIds)
         {
             var dangKyDichVuModel = new PostDangKyCungCapDichVu()
             {
@@ -262,11 +262,11 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             };
             var listDichVu = new System.Collections.Generic.List<PostDichVuDangKy>();
 
-            var getListApiByApp = _context.AmApi.Where(w => listAppIds.Contains(w.Id)).ToList();
+            var getListApiByIds = _context.AmApi.Where(w => listApiIds.Contains(w.Id)).ToList();
 
-            if (getListApiByApp != null && getListApiByApp.Count > 0)
+            if (getListApiByIds != null && getListApiByIds.Count > 0)
             {
-                foreach (var api in getListApiByApp)
+                foreach (var api in getListApiByIds)
                 {
                     var getAppById = await _context.AmApplication.FindAsync(api.ApplicationId);
                     var itemModel = new PostDichVuDangKy()
@@ -313,7 +313,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             {
                 //UPDATE TRANGTHAI LG_SP
                 
-                foreach (var item in getListApiByApp)
+                foreach (var item in getListApiByIds)
                 {
                     item.TRANGTHAIDANGKY = Infrastructure.Context.AM.ApplicationState.REGISTERED;
                 }
