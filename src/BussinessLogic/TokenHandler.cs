@@ -31,9 +31,9 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
                 throw new CoreExceptionModel($"{id} not found");
 
             _context.Entry(current).State = EntityState.Detached;
-            await _distributedCache.RemoveAsync("TK_" + current.SecretKey + "_" + current.Token);
+            await _distributedCache.RemoveAsync(CacheKey(current));
             current = Helper.CreateToken(current);
-            await _distributedCache.SetStringAsync("TK_" + current.SecretKey + "_" + current.Token, JsonConvert.SerializeObject(current));
+            await _distributedCache.SetStringAsync(CacheKey(current), JsonConvert.SerializeObject(current));
 
             _context.AmToken.Update(current);
             await _context.SaveChangesAsync();
@@ -56,7 +56,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             model.IssuedDate = DateTime.Now;
 
             model = Helper.CreateToken(model);
-            await _distributedCache.SetStringAsync("TK_" + model.SecretKey + "_" + model.Token, JsonConvert.SerializeObject(model));
+            await _distributedCache.SetStringAsync(CacheKey(model), JsonConvert.SerializeObject(model));
 
             _context.AmToken.Add(model);
             await _context.SaveChangesAsync();
@@ -74,8 +74,8 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             var model = AutoMapperUtils.AutoMap<TokenModel, AmToken>(request);
             model.Id = id;
             model.InitUpdate();
-            await _distributedCache.RemoveAsync("TK_" + current.SecretKey + "_" + current.Token);
-            await _distributedCache.SetStringAsync("TK_" + model.SecretKey + "_" + model.Token, JsonConvert.SerializeObject(model));
+            await _distributedCache.RemoveAsync(CacheKey(current));
+            await _distributedCache.SetStringAsync(CacheKey(model), JsonConvert.SerializeObject(model));
 
             _context.AmToken.Update(model);
             await _context.SaveChangesAsync();
@@ -91,7 +91,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
 
             _context.AmToken.Remove(current);
             await _context.SaveChangesAsync();
-            await _distributedCache.RemoveAsync("TK_" + current.SecretKey + "_" + current.Token);
+            await _distributedCache.RemoveAsync(CacheKey(current));
 
             return AutoMapperUtils.AutoMap<AmToken, TokenModel>(current);
         }
@@ -104,7 +104,7 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             _context.AmToken.RemoveRange(listCurrent);
             await _context.SaveChangesAsync();
             foreach (var item in listCurrent)
-                await _distributedCache.RemoveAsync("TK_" + item.SecretKey + "_" + item.Token);
+                await _distributedCache.RemoveAsync(CacheKey(item));
 
             return AutoMapperUtils.AutoMap<AmToken, TokenModel>(listCurrent);
         }
@@ -217,10 +217,12 @@ namespace GALREVAN.APIGateway.Admin.BussinessLogic
             var listToken = _context.AmToken.ToList();
             foreach (var item in listToken)
             {
-                await _distributedCache.SetStringAsync("TK_" + item.SecretKey + "_" + item.Token, JsonConvert.SerializeObject(item));
+                await _distributedCache.SetStringAsync(CacheKey(item), JsonConvert.SerializeObject(item));
             }
 
             return listToken;
         }
+
+        private static string CacheKey(AmToken token) => "TK_" + token.SecretKey + "_" + token.Token;
     }
 }
